@@ -28,7 +28,7 @@ public static class Game
     }
 
     // Куда игрок ставил игру — помним, чтобы не переспрашивать.
-    private static string MemoFile()
+    internal static string MemoFile()
     {
         // The memo lives in the user's local application data, so each Windows user has their own
         // remembered path.

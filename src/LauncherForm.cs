@@ -8,7 +8,7 @@ using System.Windows.Forms;
 
 public class LauncherForm : Form
 {
-    private const string Host = "https://game-portal.example";
+    private static readonly string Host = Environment.GetEnvironmentVariable("PIRATES_HOST") ?? "https://game-portal.example";
 
     // Какое имя имеет сам лаунчер — сюда же смотрит обновление себя
     // (App.SelfUpdate), чтобы не подменить запущенный лаунчер при распаковке.
@@ -574,6 +574,7 @@ public class LauncherForm : Form
         // The build is read again from build-id.txt in the unpacked files, not taken from
         // remote.build.
         localBuild = Game.LocalBuild(gameDir);
+        SetBuildLine(remote.build);
         Game.Remember(gameDir);
         ShowPath();
         Status("Готово: файлов " + files + ". Сборка " + localBuild + ".", Dim);
