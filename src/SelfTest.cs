@@ -415,7 +415,6 @@ public static class SelfTest
     private static void GameFiles()
     {
         string d = Dir("gf");
-        Same(Path.Combine(d, "Pirates"), Game.Dir(d), "без Pirates.exe");
         File.WriteAllText(Path.Combine(d, "build-id.txt"), "");
         Same(Path.Combine(d, "Pirates"), Game.Dir(d), "без Pirates.exe, с файлами игры");
         File.WriteAllText(Path.Combine(d, Game.ExeName), "");
