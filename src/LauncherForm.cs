@@ -436,7 +436,7 @@ public class LauncherForm : Form
 
     private void Play()
     {
-        string exe = Path.Combine(gameDir, "Pirates.exe");
+        string exe = Path.Combine(gameDir, Game.ExeName);
         if (!File.Exists(exe))
         {
             Status("Не нашёл " + exe, Warn);

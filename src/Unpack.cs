@@ -32,7 +32,7 @@ public static class Unpack
                 root = tmp;
             }
             // An archive without Pirates.exe is refused before anything is copied.
-            if (!File.Exists(Path.Combine(root, "Pirates.exe")))
+            if (!File.Exists(Path.Combine(root, Game.ExeName)))
             {
                 error = "в архиве нет Pirates.exe";
                 return 0;
