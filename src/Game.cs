@@ -79,8 +79,8 @@ public static class Game
     // рабочий стол.
     public static string Suggest()
     {
-        string docs = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-        return Path.Combine(docs, "Pirates");
+        string local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+        return Path.Combine(local, "Pirates");
     }
 
     // Какая сборка стоит сейчас — по файлу сборки в папке игры.
