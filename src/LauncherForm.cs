@@ -508,7 +508,7 @@ public class LauncherForm : Form
         {
             f = 1;
         }
-        bar.Value = (int)(f * 1000);
+        bar.Value = (int)(f * bar.Maximum);
         Status("Загружаем: " + Mb(e.BytesReceived) + " из " + Mb(total) + " МБ", Dim);
     }
 
@@ -524,7 +524,7 @@ public class LauncherForm : Form
             Failed("не скачалось: " + e.Error.Message);
             return;
         }
-        bar.Value = 1000;
+        bar.Value = bar.Maximum;
         Status("Проверяем загруженное…", Dim);
 
         // Values are copied before the background task so that a later change to remote or zipPath
@@ -545,8 +545,7 @@ public class LauncherForm : Form
                 files = Unpack.Extract(zip, gameDir, SelfName, out err);
             }
             string problem = check != null ? check : err;
-            int n = files;
-            this.BeginInvoke((MethodInvoker)delegate { Done(problem, n); });
+            this.BeginInvoke((MethodInvoker)delegate { Done(problem, files); });
         });
     }
 
